@@ -1,3 +1,4 @@
+using Elements.Core;
 using System;
 
 namespace StrikePose;
@@ -29,6 +30,43 @@ public partial class AngleConstraint : BoneConstraint {
         // Needs the bone, its parent and its grandparent; otherwise the constraint is marked
         // invalid.
         _valid = _selfIndex >= 0 && _parentIndex >= 0 && _referenceParentIndex >= 0;
+    }
+
+    /// <summary>
+    /// Forward pass: the parent has just been placed from this bone, so the grandparent, which the
+    /// pass places next, is swung toward this bone's segment until the angle is within MaxAngle.
+    /// </summary>
+    public override void ApplyForward() {
+        if (!_valid) return;
+        var positions = Chain.Positions;
+        var parentPosition = positions[_parentIndex];
+        var boneDirection = (positions[_selfIndex] - parentPosition).Normalized;
+        var parentDirection = (parentPosition - positions[_referenceParentIndex]).Normalized;
+        positions[_referenceParentIndex] = parentPosition - LimitDirection(parentDirection, boneDirection) * Chain.BoneLengths[_parentIndex];
+    }
+
+    /// <summary>
+    /// Backward pass: the bone has just been placed from its parent, so its direction is swung
+    /// toward the parent's segment until the angle is within MaxAngle.
+    /// </summary>
+    public override void ApplyBackward() {
+        if (!_valid) return;
+        var positions = Chain.Positions;
+        var parentPosition = positions[_parentIndex];
+        var boneDirection = (positions[_selfIndex] - parentPosition).Normalized;
+        var parentDirection = (parentPosition - positions[_referenceParentIndex]).Normalized;
+        positions[_selfIndex] = parentPosition + LimitDirection(boneDirection, parentDirection) * Chain.BoneLengths[_selfIndex];
+    }
+
+    /// <summary>
+    /// The direction, turned toward the axis in their plane until it is at most MaxAngle from it.
+    /// </summary>
+    private float3 LimitDirection(float3 direction, float3 axis) {
+        var cos = MathX.Dot(in direction, in axis);
+        var maxAngle = _maxAngle * MathF.PI / 180f;
+        if (cos >= MathF.Cos(maxAngle)) return direction;
+        var side = (direction - axis * cos).Normalized;
+        return axis * MathF.Cos(maxAngle) + side * MathF.Sin(maxAngle);
     }
     
 }

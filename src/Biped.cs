@@ -188,4 +188,81 @@ public partial class Biped
         floatQ rotation = ApplySolveOffset(transform.rotation);
         return new RigidTransform(in position, in rotation);
     }
+
+    internal float3 ApplySolveOffset(float3 position)
+    {
+        return SolveSkeletonCenter + SolveRotationOffset * (position - SolveEffectorCenter);
+    }
+
+    internal floatQ ApplySolveOffset(floatQ rotation)
+    {
+        return SolveRotationOffset * rotation;
+    }
+
+    /// <summary>
+    /// Up runs from SpineBottom toward the Head in the initial pose; forward is square to it and
+    /// to the skeleton's left-to-right axis.
+    /// </summary>
+    private void ComputeSkeletonMetrics()
+    {
+        SkeletonUp = (Spine.Head.InitialPosition - Spine.SpineBottom.InitialPosition).Normalized;
+        float3 leftToRight = RightArm.UpperArm.InitialPosition - LeftArm.UpperArm.InitialPosition;
+        SkeletonForward = MathX.Cross(leftToRight, SkeletonUp).Normalized;
+        SkeletonOrientation = floatQ.LookRotation(SkeletonForward, SkeletonUp);
+    }
+
+    /// <summary>
+    /// Finds the offset that maps the targets into the internal space, where the targets' facing
+    /// (up from the feet toward the head, forward where the head target faces) is the skeleton's.
+    /// </summary>
+    private void ComputeSolveOffset()
+    {
+        float3 head = Spine.TargetHeadPose.position;
+        float3 leftFoot = LeftLeg.TargetFootPose.position;
+        float3 rightFoot = RightLeg.TargetFootPose.position;
+        SolveEffectorCenter = (head + LeftArm.TargetHandPose.position + RightArm.TargetHandPose.position + leftFoot + rightFoot) / 5f;
+
+        float3 boneSum = float3.Zero;
+        foreach (float3 position in Chain.Positions) {
+            boneSum += position;
+        }
+        SolveSkeletonCenter = boneSum / Chain.BoneCount;
+
+        float3 up = (head - (leftFoot + rightFoot) * 0.5f).Normalized;
+        float3 forward = Spine.TargetHeadPose.rotation * (Spine.Head.InitialRotation.Inverted * SkeletonForward);
+        forward = (forward - up * MathX.Dot(forward, up)).Normalized;
+        SolveRotationOffset = SkeletonOrientation * floatQ.LookRotation(forward, up).Inverted;
+        SolveUp = SolveRotationOffset * up;
+        SolveForward = SolveRotationOffset * forward;
+    }
+
+    /// <summary>
+    /// Without a hips target, the hips go from the head target toward the middle of the feet, at
+    /// the skeleton's rest distance from Head to SpineBottom but no farther than the feet.
+    /// </summary>
+    private void ComputeHipsPose()
+    {
+        if (Spine.TargetHipsPose != null) {
+            return;
+        }
+        float3 head = Spine.InternalTargetHeadPose.position;
+        float3 feetCenter = (LeftLeg.InternalTargetFootPose.position + RightLeg.InternalTargetFootPose.position) * 0.5f;
+        float distance = Math.Min(MathX.Distance(Spine.Head.InitialPosition, Spine.SpineBottom.InitialPosition), MathX.Distance(head, feetCenter));
+        float3 position = head + (feetCenter - head).Normalized * distance;
+        Spine.InternalTargetHipsPose = new RigidTransform(position, Spine.SpineBottom.InitialRotation);
+    }
+
+    /// <summary>
+    /// Maps every bone from the internal space back to the targets' space.
+    /// </summary>
+    private void TransformBonesToSolveOffset()
+    {
+        floatQ inverse = SolveRotationOffset.Inverted;
+        Span<float3> positions = Chain.Positions;
+        Span<floatQ> rotations = Chain.Rotations;
+        for (int i = 0; i < Chain.BoneCount; i++) {
+            positions[i] = SolveEffectorCenter + inverse * (positions[i] - SolveSkeletonCenter);
+            rotations[i] = inverse * rotations[i];
+        }
+    }
 }

@@ -70,6 +70,7 @@ public class BipedArm : BipedPart
         LowerArm.ParentIndex = UpperArm.Index;
         Hand = Chain.AddBone();
         Hand.ParentIndex = LowerArm.Index;
+        Chain.AddEffector(Hand);
     }
 
     internal void ComputeInternalTargetPoses()
@@ -78,6 +79,7 @@ public class BipedArm : BipedPart
         // with a stale offset.
         InternalTargetHandPose = Biped.ApplySolveOffset(TargetHandPose);
         InternalElbowPosition = Biped.ApplySolveOffset(TargetElbowPosition);
+        SetEffectorTarget(Hand, InternalTargetHandPose);
     }
 
     internal void Solve()
@@ -85,11 +87,10 @@ public class BipedArm : BipedPart
         // The null check skips this step when the config has no shoulders.
         Shoulder?.FixChildrenToRelativeToCurrentPose();
 
-        // The elbow bends toward a fixed down vector. InternalElbowPosition is computed but not
-        // passed in here.
+        // The elbow bends toward InternalElbowPosition when set, else toward a fixed down vector.
         TrigonometricSolver.Pose(
             UpperArm, LowerArm, Hand, InternalTargetHandPose.position,
-            float3.Down,
-            BendTargetMode.TargetVector);
+            InternalElbowPosition ?? float3.Down,
+            InternalElbowPosition.HasValue ? BendTargetMode.TargetPoint : BendTargetMode.TargetVector);
     }
 }

@@ -58,24 +58,26 @@ public class BipedLeg : BipedPart
         LowerLeg.ParentIndex = UpperLeg.Index;
         Foot = Chain.AddBone();
         Foot.ParentIndex = LowerLeg.Index;
+        Chain.AddEffector(Foot);
     }
 
     internal void ComputeInternalTargetPoses()
     {
         InternalTargetFootPose = Biped.ApplySolveOffset(TargetFootPose);
         InternalTargetKneePosition = Biped.ApplySolveOffset(TargetKneePosition);
+        SetEffectorTarget(Foot, InternalTargetFootPose);
     }
 
     /// <summary>
-    /// The knee bends toward the solve forward direction, and InternalTargetKneePosition is not
-    /// passed in.
+    /// The knee bends toward InternalTargetKneePosition when set, else toward the solve forward
+    /// direction.
     /// </summary>
     internal void Solve()
     {
-        // The foot position is the only target used; its rotation is not applied here.
+        // The foot rotation reaches the bone later, through its effector.
         TrigonometricSolver.Pose(
             UpperLeg, LowerLeg, Foot, InternalTargetFootPose.position,
-            Biped.SolveForward,
-            BendTargetMode.TargetVector);
+            InternalTargetKneePosition ?? Biped.SolveForward,
+            InternalTargetKneePosition.HasValue ? BendTargetMode.TargetPoint : BendTargetMode.TargetVector);
     }
 }

@@ -1,4 +1,5 @@
 using Elements.Core;
+using Renderite.Shared;
 
 namespace StrikePose;
 /// <summary>
@@ -17,5 +18,16 @@ public abstract class BipedPart
     public BipedPart(Biped biped)
     {
         Biped = biped;
+    }
+
+    /// <summary>
+    /// Keeps the effector of the part's end bone at its internal target pose, so that the chain
+    /// gives the bone the target's rotation.
+    /// </summary>
+    protected void SetEffectorTarget(Bone bone, in RigidTransform pose)
+    {
+        Effector effector = Chain.TryGetEffector(bone)!;
+        effector.TargetPosition = pose.position;
+        effector.TargetRotation = pose.rotation;
     }
 }

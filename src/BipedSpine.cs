@@ -65,6 +65,7 @@ public partial class BipedSpine : BipedPart
         _allSpineBones.Clear();
 
         Head = Chain.AddBone();
+        Chain.AddEffector(Head);
         _allSpineBones.Add(Head);
         if (config.HasNeck) {
             Neck = Chain.AddBone();
@@ -98,6 +99,7 @@ public partial class BipedSpine : BipedPart
     {
         InternalTargetHeadPose = Biped.ApplySolveOffset(TargetHeadPose);
         InternalTargetHipsPose = Biped.ApplySolveOffset(TargetHipsPose);
+        SetEffectorTarget(Head, InternalTargetHeadPose);
     }
 
     public void SolveSpine()
@@ -125,6 +127,13 @@ public partial class BipedSpine : BipedPart
             SolveHips(t);
             SolveHead(t);
         }
+
+        // The chest turns with the solved spine, so that the arms it carries turn with it and the
+        // spine bone below it stays where the solve put it.
+        if (SpineTop != SpineBottom) {
+            Bone next = SpineTop.GetChild(0);
+            SpineTop.Rotation = floatQ.FromToRotation(next.InitialPosition - SpineTop.InitialPosition, next.Position - SpineTop.Position) * SpineTop.InitialRotation;
+        }
     }
 
     private void SolveHips(float solveLerp)
@@ -133,5 +142,13 @@ public partial class BipedSpine : BipedPart
         SpineBottom.Position = InternalTargetHipsPose.Value.position;
         SpineBottom.Rotation = InternalTargetHipsPose.Value.rotation;
         Chain.SolveForward(SpineBottom, null, solveLerp);
+    }
+
+    private void SolveHead(float solveLerp)
+    {
+        // Pins the head to its target, then propagates the change down the chain.
+        Head.Position = InternalTargetHeadPose.position;
+        Head.Rotation = InternalTargetHeadPose.rotation;
+        Chain.SolveBackward(Head, solveLerp);
     }
 }

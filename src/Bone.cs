@@ -78,6 +78,20 @@ public class Bone
         return Chain.SetConstraint<TConstraint>(Index);
     }
 
+    /// <summary>
+    /// Places each child at its initial offset from this bone, turned and moved with this bone's
+    /// change from its initial pose, and turns the child's rotation by the same change.
+    /// </summary>
+    public void FixChildrenToRelativeToCurrentPose()
+    {
+        floatQ change = Rotation * InitialRotation.Inverted;
+        for (int i = 0; i < ChildCount; i++) {
+            Bone child = GetChild(i);
+            child.Position = Position + change * (child.InitialPosition - InitialPosition);
+            child.Rotation = change * child.InitialRotation;
+        }
+    }
+
     public Bone(BoneChain chain, int index)
     {
         Chain = chain;

@@ -244,8 +244,7 @@ public partial class BoneChain {
     }
 
     private void CheckBoneArgument(Bone? bone) {
-        // The text is passed as the parameter name, not as the message.
-        if (bone == null) throw new ArgumentNullException("Bone cannot be null");
+        if (bone == null) throw new ArgumentNullException(nameof(bone), "Bone cannot be null");
         if (bone.Chain != this) throw new ArgumentException("Bone doesn't belong to this chain");
     }
 
@@ -317,8 +316,7 @@ public partial class BoneChain {
 
         _terminalBoneIndexes.Clear();
         
-        // Only a positive parent index is rejected, so the root may hold -1 or 0.
-        if (_boneParentIndexes[0] > 0) throw new Exception("Root bone cannot have a parent!");
+        if (_boneParentIndexes[0] >= 0) throw new Exception("Root bone cannot have a parent!");
 
         for (var boneIndex = 1; boneIndex < BoneCount; boneIndex++) {
             var parentIndex = _boneParentIndexes[boneIndex];
@@ -585,8 +583,7 @@ public partial class BoneChain {
     }
 
     /// <summary>
-    /// With preserveData the old contents are copied. Shrinking to an exact size below the old
-    /// length makes Array.Copy throw.
+    /// With preserveData the old contents that fit are copied.
     /// </summary>
     private void EnsureCapacity<T>(ref T[]? array, int capacity, bool exactSize, bool preserveData) {
         var currentCapacity = array?.Length ?? 0;
@@ -594,7 +591,7 @@ public partial class BoneChain {
         if (!exactSize && currentCapacity >= capacity) return;
         var oldArray = array;
         array = new T[capacity];
-        if (preserveData && oldArray != null) Array.Copy(oldArray, array, oldArray.Length);
+        if (preserveData && oldArray != null) Array.Copy(oldArray, array, Math.Min(oldArray.Length, capacity));
     }
 
     public void ResetToInitialPose() {
@@ -611,16 +608,16 @@ public partial class BoneChain {
     }
 
     private void ComputeRotationFromDirections(int boneIndex) =>
-        _boneRotations[boneIndex] = floatQ.LookRotation(in _boneForward[boneIndex], in _boneUp[boneIndex]);
+        _boneRotations[boneIndex] = floatQ.LookRotation(in _boneForward[boneIndex], in _boneUp[boneIndex]) * _initialInternalRotation[boneIndex];
     
     #region Solving
 
     public void Solve(int maxIterations) {
         // Progress runs from 0 to 1 across the iterations. Example: 5 iterations give 0, 0.25,
-        // 0.5, 0.75, 1. With one iteration the increment is infinite and 0 times infinity is NaN.
+        // 0.5, 0.75, 1. A single iteration runs at 1, as the last of several does.
         float progressIncrement = 1f / (maxIterations - 1);
         for (int i = 0; i < maxIterations; i++) {
-            FullSolvePass(MathX.Clamp01(i * progressIncrement));
+            FullSolvePass(maxIterations == 1 ? 1f : MathX.Clamp01(i * progressIncrement));
         }
     }
 

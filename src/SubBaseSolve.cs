@@ -21,4 +21,14 @@ public partial class SubBaseSolve : ForwardSolvePhase {
         // With no sub-phases this is infinity.
         _centroidAverageMultiplier = 1f / SubPhaseCount;
     }
+
+    /// <summary>
+    /// Writes the centroid of what the sub-phases gathered and clears the accumulator for the next
+    /// pass. A sub-base with no sub-phases gathers nothing and leaves the position as it is.
+    /// </summary>
+    public void FinalizeSubBase(ref float3 rootPosition) {
+        if (SubPhaseCount == 0) return;
+        rootPosition = accumulatedPosition * _centroidAverageMultiplier;
+        accumulatedPosition = default;
+    }
 }
