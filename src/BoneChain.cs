@@ -189,10 +189,16 @@ public partial class BoneChain {
             SetBoneCapacity(MathX.Max(count, BoneCapacity * 2), exactSize: true);
         }
 
-        // New slots start parentless (-1) and get a fresh Bone handle.
+        // New slots start parentless (-1) and get a fresh Bone handle. A slot freed by Clear or
+        // by removing the last bone still holds that bone's data, so it is reset too.
         for (var i = BoneCount; i < count; i++) {
             _boneParentIndexes[i] = -1;
             _bones[i] = new Bone(this, i);
+            _constraints[i] = null;
+            _startStiffness[i] = _endStiffness[i] = 0f;
+            _bonePositions[i] = _initialBonePositions[i] = default;
+            _boneForward[i] = _boneUp[i] = _initialBoneForward[i] = _initialBoneUp[i] = default;
+            _boneRotations[i] = _initialBoneRotations[i] = default;
         }
 
         BoneCount = count;

@@ -168,5 +168,21 @@ public class BoneChainSolveTests {
         Assert.Throws<Exception>(() => looped.Rebuild());
 
         Assert.Equal("bone", Assert.Throws<ArgumentNullException>(() => chain.AddEffector(null!)).ParamName);
+
+        // A slot freed by removal or Clear comes back as a fresh bone.
+        var reused = Straight(3);
+        foreach (var bone in reused.Bones) {
+            bone.EnsureConstraint<AngleConstraint>();
+            bone.EndStiffness = 1f;
+        }
+        reused.RemoveLastBone();
+        var added = reused.AddBone();
+        Assert.True(added.Constraint == null && added.EndStiffness == 0f);
+        Assert.Equal(V(0f, 0f, 0f), added.InitialPosition);
+        reused.Clear();
+        reused.AddBone();
+        reused.AddBone().ParentIndex = 0;
+        reused.Rebuild();
+        Assert.False(reused.HasAnyStiffness);
     }
 }
