@@ -51,7 +51,7 @@ public class BipedLeg : BipedPart
     internal void Build(BipedConfig config)
     {
         // The upper leg hangs from SpineBottom, the last spine bone built.
-        Bone root = Biped.Spine.SpineBottom; ;
+        Bone root = Biped.Spine.SpineBottom;
         UpperLeg = Chain.AddBone();
         UpperLeg.ParentIndex = root.Index;
         LowerLeg = Chain.AddBone();

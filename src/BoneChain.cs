@@ -458,7 +458,7 @@ public partial class BoneChain {
         effectorPhase.isMidPoint = childBones.ChildBoneCount > 0;
         effectorIndex++;
         
-        var previousBone = (int?)null;
+        int? previousBone = null;
         var boneIndex = bone;
         ForwardSolvePhase leaf = effectorPhase;
         while (boneIndex != root.rootBoneIndex) {
