@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using StrikePose.SolvePlan;
 
 namespace StrikePose;
 
@@ -435,7 +436,7 @@ public partial class BoneChain {
                 subPhase.ComputeMultiplier();
                 _solvePlan.Add(subPhase);
                 foreach (var backwardStart in subPhase.backwardSolves) {
-                    _solvePlan.Add(new StrikePose.SolvePlan.BackwardSolve { startBoneIndex = backwardStart });
+                    _solvePlan.Add(new BackwardSolve { startBoneIndex = backwardStart });
                 }
                 break;
             case EffectorSolve effectorPhase:
@@ -653,7 +654,7 @@ public partial class BoneChain {
                 case SubBaseSolve subBasePhase:
                     SolveForward(subBasePhase, solveProgressLerp);
                     break;
-                case StrikePose.SolvePlan.BackwardSolve backwardPhase:
+                case BackwardSolve backwardPhase:
                     SolveBackward(backwardPhase.startBoneIndex, solveProgressLerp);
                     break;
                 default:
