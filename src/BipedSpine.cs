@@ -121,9 +121,9 @@ public partial class BipedSpine : BipedPart
         int numIterations = 8;
         // With 8 iterations the step is 1/7, so t goes 0, 1/7, ..., 1 and the last pass runs at
         // full weight.
-        float solveLerp = 1.0f / (numIterations - 1);
+        float solveLerpStep = 1.0f / (numIterations - 1);
         for (int ii = 0; ii < numIterations; ++ii) {
-            float t = ii * solveLerp;
+            float t = ii * solveLerpStep;
             SolveHips(t);
             SolveHead(t);
         }

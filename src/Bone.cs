@@ -46,13 +46,13 @@ public class Bone
     /// </summary>
     public bool IsChildOf(Bone parent)
     {
-        Bone a = this;
+        Bone current = this;
         do {
-            if (a.Parent == parent) {
+            if (current.Parent == parent) {
                 return true;
             }
-            a = a.Parent;
-        } while (a != null);
+            current = current.Parent;
+        } while (current != null);
         return false;
     }
 
